@@ -77,7 +77,7 @@ namespace C2Xpert
                 using (StreamGeometryContext context = line.Open())
                 {
                     context.BeginFigure(screen[0], false, false);
-                    context.PolyLineTo(new List<Point>(screen), true, false);
+                    context.PolyLineTo(screen, true, false);
                 }
                 line.Freeze();
                 dc.DrawGeometry(null, new Pen(Brushes.LimeGreen, 1), line);
