@@ -567,8 +567,8 @@ namespace C2Xpert
                 strSelPars.m_Constel = constSelPars;
                 strSelPars.m_Id = CONSTEL_STREAM_ID;
                 strSelPars.m_StreamType = DtStreamType.STREAMTYPE_MEAS_CONSTEL;
-                DTAPI_RESULT resul = dtaRx.OpenStream(strSelPars);
-                if (resul != DTAPI_RESULT.DTAPI_OK)
+                res = dtaRx.OpenStream(strSelPars);
+                if (res != DTAPI_RESULT.DTAPI_OK)
                 {
                     Console.WriteLine("OpenStream failed");
                 }
@@ -865,7 +865,7 @@ namespace C2Xpert
                 }
                 else if (FecBlocksCount != 0)
                 {
-                    _demodData.PostBchFrameErrorRate = (float)((double)UncorrFecBlocksCount / (double)FecBlocksCount);
+                    _demodData.PostBchFrameErrorRate = (float)((double)UncorrFecBlocksCount / FecBlocksCount);
                 }
                 else
                 {
@@ -1365,7 +1365,7 @@ namespace C2Xpert
                             for (int cnt = 0; cnt < _merTransferPoints.Length; cnt++)
                             {
                                 // remove offset
-                                maxValImPart = Math.Max((double)(_merTransferPoints[cnt].m_Im), maxValImPart);
+                                maxValImPart = Math.Max(_merTransferPoints[cnt].m_Im, maxValImPart);
                             }
                         }
 
@@ -1374,9 +1374,9 @@ namespace C2Xpert
                             Point dataPnt = new Point();
 
                             if (_demodData.IsMerGraphSelected)
-                                dataPnt.X = (double)cnt;
+                                dataPnt.X = cnt;
                             else
-                                dataPnt.X = (double)_merTransferPoints[cnt].m_Re;
+                                dataPnt.X = _merTransferPoints[cnt].m_Re;
 
                             // remove offset
                             dataPnt.Y = _merTransferPoints[cnt].m_Im - maxValImPart;
@@ -1398,7 +1398,7 @@ namespace C2Xpert
                         double irMaxValImPart = 0;
                         for (int cnt = 0; cnt < _irPoints.Length; cnt++)
                         {
-                            irMaxValImPart = Math.Max((double)(_irPoints[cnt].m_Im), irMaxValImPart);
+                            irMaxValImPart = Math.Max(_irPoints[cnt].m_Im, irMaxValImPart);
                         }
 
                         for (int cnt = 0; cnt < _irPoints.Length; cnt++)
@@ -1408,7 +1408,7 @@ namespace C2Xpert
                             if((_irPoints[cnt].m_Re < 10.0f) && (_irPoints[cnt].m_Re > -10.0f))
                             { 
                                 Point dataPnt = new Point();
-                                dataPnt.X = (double)_irPoints[cnt].m_Re;
+                                dataPnt.X = _irPoints[cnt].m_Re;
                                 // remove offset
                                 dataPnt.Y = _irPoints[cnt].m_Im - irMaxValImPart;
                                 irData.Add(dataPnt);
@@ -1439,8 +1439,8 @@ namespace C2Xpert
                                 (_qamPoints[cnt].m_Im < 1.5) && (_qamPoints[cnt].m_Im > -1.5))
                             {
                                 Point dataPnt = new Point();
-                                dataPnt.X = (double)_qamPoints[cnt].m_Re;
-                                dataPnt.Y = (double)_qamPoints[cnt].m_Im;
+                                dataPnt.X = _qamPoints[cnt].m_Re;
+                                dataPnt.Y = _qamPoints[cnt].m_Im;
 
                                 // The constellation is a rolling cloud of at most about 4001
                                 // points: the oldest point is dropped before each add once the
@@ -1502,8 +1502,7 @@ namespace C2Xpert
                         Console.WriteLine("UDP-Fifo Overflow");
                     }
 
-                    int tsSize = 0;
-                    tsSize = _udpFifo.LoadFlat();
+                    int tsSize = _udpFifo.LoadFlat();
                     len = Math.Min(udpFreeFreeFifoSize, tsSize);
 
                     // Sends in chunks of at most the temp buffer size (1 MiB). It stops when fewer
