@@ -58,7 +58,7 @@ namespace C2Xpert
         List<Int32> _blocksHisMin;
         List<Int32> _blocksHisMax;
 
-        List<DtDemodLdpcStats> _lpcStatsHistory;
+        List<DtDemodLdpcStats> _ldpcStatsHistory;
         List<DtHwFuncDesc> _hwDemodFuncs;
         
         private DvbDec _dvbDec;
@@ -118,7 +118,7 @@ namespace C2Xpert
             _blocksHisMin = new List<int>();
             _blocksHisMax = new List<int>();
 
-            _lpcStatsHistory = new List<DtDemodLdpcStats>();
+            _ldpcStatsHistory = new List<DtDemodLdpcStats>();
             _hwDemodFuncs = new List<DtHwFuncDesc>();
 
             _lastCommonPlpId = -1;
@@ -217,10 +217,10 @@ namespace C2Xpert
 
         #region Public
 
-        public void ChangeConstellationMode(bool isPerSubcarier, int subcarrier)
+        public void ChangeConstellationMode(bool isPerSubcarrier, int subcarrier)
         {
             _constlSubcarrier = subcarrier;
-            _isConstlPerSubcarrier = isPerSubcarier;
+            _isConstlPerSubcarrier = isPerSubcarrier;
 
             // clear any collected data after change of graph parameters
             _clearGraphData = true;
@@ -245,7 +245,7 @@ namespace C2Xpert
 
                 _demodData.DemodResetCnt = 0;
 
-                _lpcStatsHistory.Clear();
+                _ldpcStatsHistory.Clear();
 
                 _demodData.PostBchFrameErrorRate = 0.0f;
             }
@@ -272,7 +272,7 @@ namespace C2Xpert
                 _blocksHisMin.Clear();
                 _blocksHisMax.Clear();
 
-                _lpcStatsHistory.Clear();
+                _ldpcStatsHistory.Clear();
             }
             // Emptying the arrays and raising every update flag makes the GUI thread draw empty
             // MER, IR and constellation plots for the new PLP.
@@ -391,10 +391,10 @@ namespace C2Xpert
                     Console.WriteLine("OpenStream failed");
                 }
 
-                DtImpRespPars ipmRespPars = new DtImpRespPars();
-                ipmRespPars.m_Period = 200;
-                ipmRespPars.m_Channel = 0;
-                strSelPars.m_ImpResp = ipmRespPars;
+                DtImpRespPars impRespPars = new DtImpRespPars();
+                impRespPars.m_Period = 200;
+                impRespPars.m_Channel = 0;
+                strSelPars.m_ImpResp = impRespPars;
 
                 strSelPars.m_Id = IR_STREAM_ID;
                 strSelPars.m_StreamType = DtStreamType.STREAMTYPE_MEAS_TRANS_FUNC;
@@ -603,7 +603,7 @@ namespace C2Xpert
         /// </summary>
         public void Open(long freq, int funIdx, int bandwidth)                                                    
         {
-            int[] main = new int[4];
+            int[] version = new int[4];
 
             _bandwidth = bandwidth;
 
@@ -655,11 +655,11 @@ namespace C2Xpert
                 freq,
                 _bandwidth);
 
-            DTAPINET.DtGlobal.DtapiGetDeviceDriverVersion(0, ref main[0], ref main[1], ref main[2], ref main[3]);
-            Console.WriteLine("Using DTA1xx.sys version {0}.{1}.{2}.{3}", main[0], main[1], main[2], main[3]);
+            DTAPINET.DtGlobal.DtapiGetDeviceDriverVersion(0, ref version[0], ref version[1], ref version[2], ref version[3]);
+            Console.WriteLine("Using DTA1xx.sys version {0}.{1}.{2}.{3}", version[0], version[1], version[2], version[3]);
 
-            DTAPINET.DtGlobal.DtapiGetVersion(ref main[0], ref main[1], ref main[2], ref main[3]);
-            Console.WriteLine("Using dtAPI version {0}.{1}.{2}.{3}", main[0], main[1], main[2], main[3]);
+            DTAPINET.DtGlobal.DtapiGetVersion(ref version[0], ref version[1], ref version[2], ref version[3]);
+            Console.WriteLine("Using dtAPI version {0}.{1}.{2}.{3}", version[0], version[1], version[2], version[3]);
             Console.WriteLine("firmware version {0}", dtaDevice.FirmwareVersion());
 
             _dtapiPlusHandler.Attach();
@@ -841,31 +841,31 @@ namespace C2Xpert
             double postBer = 0;
             res = statArr[10].GetValue(ref postBer);
 
-            #region LPC Stats
+            #region LDPC Stats
 
             if (ldpcStatsValid)
             {
-                _lpcStatsHistory.Add(ldpcStats);
+                _ldpcStatsHistory.Add(ldpcStats);
 
-                if (_lpcStatsHistory.Count > 1000)
+                if (_ldpcStatsHistory.Count > 1000)
                 {
-                    _lpcStatsHistory.RemoveAt(0);
+                    _ldpcStatsHistory.RemoveAt(0);
                 }
 
                 // The post-BCH frame error rate is measured over up to the last 1000 samples,
                 // using counter differences against the oldest kept sample; for example, 5
                 // uncorrected out of 10,000 blocks gives 0.0005.
-                Int64 FecBlocksCount = ldpcStats.m_FecBlocksCount - _lpcStatsHistory[0].m_FecBlocksCount;
-                Int64 UncorrFecBlocksCount = ldpcStats.m_UncorrFecBlocksCount - _lpcStatsHistory[0].m_UncorrFecBlocksCount;
+                Int64 fecBlocksCount = ldpcStats.m_FecBlocksCount - _ldpcStatsHistory[0].m_FecBlocksCount;
+                Int64 uncorrFecBlocksCount = ldpcStats.m_UncorrFecBlocksCount - _ldpcStatsHistory[0].m_UncorrFecBlocksCount;
                 //check for clear performance counters or counter reset
-                if (FecBlocksCount < 0 || UncorrFecBlocksCount < 0)
+                if (fecBlocksCount < 0 || uncorrFecBlocksCount < 0)
                 {
-                    _lpcStatsHistory.Clear();
+                    _ldpcStatsHistory.Clear();
                     _demodData.PostBchFrameErrorRate = -1;
                 }
-                else if (FecBlocksCount != 0)
+                else if (fecBlocksCount != 0)
                 {
-                    _demodData.PostBchFrameErrorRate = (float)((double)UncorrFecBlocksCount / FecBlocksCount);
+                    _demodData.PostBchFrameErrorRate = (float)((double)uncorrFecBlocksCount / fecBlocksCount);
                 }
                 else
                 {
@@ -875,10 +875,10 @@ namespace C2Xpert
             else
             {
                 //stat invalid, clear history and ui counter
-                _lpcStatsHistory.Clear();
+                _ldpcStatsHistory.Clear();
                 _demodData.PostBchFrameErrorRate = -1;
             }
-            #endregion LPC Stats
+            #endregion LDPC Stats
 
             if (ldpcStatsValid)
             {
@@ -1486,16 +1486,16 @@ namespace C2Xpert
                 if (_isUdpEnabled)
                 {
                     int udpFifoSize;
-                    int udpFreeFreeFifoSize;
+                    int udpFreeFifoSize;
                     int udpFifoLoad;
                     int len;
 
                     udpFifoSize = _dtapiPlusHandler.GetFifoSize();
                     udpFifoLoad = _dtapiPlusHandler.GetFifoLoad();
-                    udpFreeFreeFifoSize = udpFifoSize - udpFifoLoad;
+                    udpFreeFifoSize = udpFifoSize - udpFifoLoad;
 
                     //use smaller fifo to get more low latency, minus size of write chunks
-                    udpFreeFreeFifoSize -= (1024 * 1024);
+                    udpFreeFifoSize -= (1024 * 1024);
 
                     if (_udpFifo.Free() < 1000)
                     {
@@ -1503,7 +1503,7 @@ namespace C2Xpert
                     }
 
                     int tsSize = _udpFifo.LoadFlat();
-                    len = Math.Min(udpFreeFreeFifoSize, tsSize);
+                    len = Math.Min(udpFreeFifoSize, tsSize);
 
                     // Sends in chunks of at most the temp buffer size (1 MiB). It stops when fewer
                     // than 4 bytes are readable from the flat region or when the output budget
@@ -1513,9 +1513,9 @@ namespace C2Xpert
                         len = Math.Min(len, tempBuff.Length);
                         _udpFifo.Read(tempBuff, 0, len);
                         _dtapiPlusHandler.WriteUdpLocalNic(tempBuff, len);
-                        udpFreeFreeFifoSize -= len;
+                        udpFreeFifoSize -= len;
                         tsSize = _udpFifo.LoadFlat();
-                        len = Math.Min(udpFreeFreeFifoSize, tsSize);
+                        len = Math.Min(udpFreeFifoSize, tsSize);
                     }
                 }
             }
